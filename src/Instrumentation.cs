@@ -41,7 +41,6 @@ namespace ValriRen.Code {
         /// Nothing here is synchronised, so one instance should be used from one thread.
         /// </summary>
         private Dictionary<string, InstrumentedItemDetails> _list = new Dictionary<string, InstrumentedItemDetails>();
-        private Stopwatch           _sw = new Stopwatch();
         private int                 _sequence = 0;
         private bool                _db_exists = false;
         #endregion
@@ -127,9 +126,8 @@ namespace ValriRen.Code {
             iitem.Name = name;
             // get datetime
             DateTime start_time = DateTime.Now;
-            // start stopwatch
-            _sw.Reset();
-            _sw.Start();
+            // each timing keeps its own stopwatch reading
+            iitem.StartTimestamp = Stopwatch.GetTimestamp();
             // store start info
             iitem.StartTime = start_time;
             // Each id is a new GUID, so Add never meets a duplicate key.
@@ -141,9 +139,9 @@ namespace ValriRen.Code {
         /// </summary>
         /// <param name="id">The id returned by Start.</param>
         public void Stop(string id) {
-            // The stopwatch is stopped before anything else so that the lookups and stack walk
+            // The stopwatch is read before anything else so that the lookups and stack walk
             // below are left out of the short-span measurement.
-            _sw.Stop();
+            long end_timestamp = Stopwatch.GetTimestamp();
             DateTime end_time = DateTime.Now;
             // An unknown id, or one already stopped, is ignored silently. Nothing is written and
             // no exception is thrown.
@@ -160,11 +158,10 @@ namespace ValriRen.Code {
 
                 
                 // Spans under 20 ms come from the stopwatch instead of the DateTime difference,
-                // because DateTime.Now moves in coarse steps. There is only one shared stopwatch,
-                // and each Start resets it. So with nested or overlapping timings, this short-span
-                // value covers the time since the latest Start, not this item's own Start.
+                // because DateTime.Now moves in coarse steps. The reading taken at this item's own
+                // Start is used, so nested and overlapping timings each get their own span.
                 if (iitem.Span.TotalMilliseconds < 20) {
-                    iitem.Span = _sw.Elapsed;
+                    iitem.Span = Stopwatch.GetElapsedTime(iitem.StartTimestamp, end_timestamp);
                 }
                 AddToDB(iitem);
                 // The item is removed only after it is written. If AddToDB throws, the entry stays
@@ -350,6 +347,7 @@ namespace ValriRen.Code {
             private DateTime _StartTime = new DateTime();
             private DateTime _EndTime = new DateTime();
             private TimeSpan _Span;
+            private long     _StartTimestamp;
             
             private string _CallingMethodOnStart = String.Empty;
             private int _LineNumberOnStart;
@@ -363,6 +361,7 @@ namespace ValriRen.Code {
             public DateTime StartTime { get { return _StartTime; } set { _StartTime = value; } }
             public DateTime EndTime { get { return _EndTime; } set { _EndTime = value; } }
             public TimeSpan Span { get { return _Span; } set { _Span = value; } }
+            public long StartTimestamp { get { return _StartTimestamp; } set { _StartTimestamp = value; } }
             public string CallingMethodOnStart { get { return _CallingMethodOnStart; } set { _CallingMethodOnStart = value; } }
             public int LineNumberOnStart { get { return _LineNumberOnStart; } set { _LineNumberOnStart = value; } }
             public string CallingMethodOnEnd { get { return _CallingMethodOnEnd; } set { _CallingMethodOnEnd = value; } }

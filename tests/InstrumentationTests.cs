@@ -70,6 +70,20 @@ namespace ValriRen.Code.Tests {
         }
 
         [Fact]
+        public void NestedTimingsEachGetTheirOwnShortSpan() {
+            Instrumentation log = new Instrumentation(_folder);
+            string outer = log.Start("outer");
+            Thread.Sleep(10);
+            string inner = log.Start("inner");
+            Thread.Sleep(2);
+            log.Stop(inner);
+            log.Stop(outer);
+
+            Dictionary<string, double> spans = Rows().ToDictionary(row => (string)row["iname"], row => (double)row["elapsed_milliseconds"]);
+            Assert.True(spans["outer"] > spans["inner"] + 5, "outer " + spans["outer"] + " ms, inner " + spans["inner"] + " ms");
+        }
+
+        [Fact]
         public void NoteIsStoredCutToItsFirst254Characters() {
             Instrumentation log = new Instrumentation(_folder);
             string note = new string('n', 250) + "abcdefghij";
