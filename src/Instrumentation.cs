@@ -102,7 +102,8 @@ namespace ValriRen.Code {
             CallingMethodDetails cmd = GetMethodDetails();
             string id = GetID();
 
-            _Start(id, name, note, cmd);
+            // A null note is stored as an empty one, as Start(name) does.
+            _Start(id, name, note ?? String.Empty, cmd);
             
             return id;
         }
@@ -233,8 +234,7 @@ namespace ValriRen.Code {
                 data.Add(FLD_APPLICATIONNAME, iitem.ApplicationName);
                 data.Add(FLD_SEQUENCE, iitem.Sequence);
                 // Notes are cut to 254 characters to fit the column created with length 254. For
-                // example, a 300-character note keeps its first 254 characters. A null note would
-                // throw here, because Start passes the caller's note through unchanged.
+                // example, a 300-character note keeps its first 254 characters.
                 data.Add(FLD_NOTE, iitem.Note.Length > 254 ? iitem.Note.Substring(0, 254) : iitem.Note);
 
                 db.Add(TBL_LOG, data);

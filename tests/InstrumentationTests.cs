@@ -89,8 +89,9 @@ namespace ValriRen.Code.Tests {
             string note = new string('n', 250) + "abcdefghij";
             log.Stop(log.Start("noted", "short"));
             log.Stop(log.Start("noted", note));
+            log.Stop(log.Start("noted", null));
 
-            Assert.Equal(new[] { "noted short", "noted " + note.Substring(0, 254) }, NamesAndNotes());
+            Assert.Equal(new[] { "noted short", "noted " + note.Substring(0, 254), "noted " }, NamesAndNotes());
         }
 
         [Fact]
