@@ -26,8 +26,8 @@ namespace ValriRen.Code {
         private const string FLD_ELAPSEDMINUTES = "elapsed_minutes";
         private const string FLD_ELAPSEDSECONDS = "elapsed_seconds";
         private const string FLD_ELAPSEDMILLISECONDS = "elapsed_milliseconds";
-        private const string FLD_METHONONSTART = "callingmethodonstart";
-        private const string FLD_METHONONEND = "callingmethodonend";
+        private const string FLD_METHODONSTART = "callingmethodonstart";
+        private const string FLD_METHODONEND = "callingmethodonend";
         private const string FLD_LINEONSTART = "linenumberonstart";
         private const string FLD_LINEONEND = "linenumberonend";
         private const string FLD_APPLICATIONNAME = "applicationmame";
@@ -227,8 +227,8 @@ namespace ValriRen.Code {
                 data.Add(FLD_ELAPSEDMINUTES, iitem.Span.TotalMinutes);
                 data.Add(FLD_ELAPSEDSECONDS, iitem.Span.TotalSeconds);
                 data.Add(FLD_ELAPSEDMILLISECONDS, iitem.Span.TotalMilliseconds);
-                data.Add(FLD_METHONONSTART, iitem.CallingMethodOnStart);
-                data.Add(FLD_METHONONEND, iitem.CallingMethodOnEnd);
+                data.Add(FLD_METHODONSTART, iitem.CallingMethodOnStart);
+                data.Add(FLD_METHODONEND, iitem.CallingMethodOnEnd);
                 data.Add(FLD_LINEONSTART, iitem.LineNumberOnStart);
                 data.Add(FLD_LINEONEND, iitem.LineNumberOnEnd);
                 data.Add(FLD_APPLICATIONNAME, iitem.ApplicationName);
@@ -270,13 +270,13 @@ namespace ValriRen.Code {
                 parms.Add(new OleDbWrapper.DatabaseFieldParameters(FLD_ELAPSEDSECONDS, OleDbType.Double));
                 parms.Add(new OleDbWrapper.DatabaseFieldParameters(FLD_ELAPSEDMILLISECONDS, OleDbType.Double));
                 dfp = new OleDbWrapper.DatabaseFieldParameters();
-                dfp.Name = FLD_METHONONSTART;
+                dfp.Name = FLD_METHODONSTART;
                 dfp.FieldLength = 100;
                 dfp.FieldType = OleDbType.VarChar;
                 parms.Add(dfp);
                 
                 dfp = new OleDbWrapper.DatabaseFieldParameters();
-                dfp.Name = FLD_METHONONEND;
+                dfp.Name = FLD_METHODONEND;
                 dfp.FieldLength = 100;
                 dfp.FieldType = OleDbType.VarChar;
                 parms.Add(dfp);
