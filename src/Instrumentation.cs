@@ -126,11 +126,9 @@ namespace ValriRen.Code {
             iitem.Note = note;
             iitem.Name = name;
             // get datetime
-            DateTime start_time = DateTime.Now;
+            iitem.StartTime = DateTime.Now;
             // each timing keeps its own stopwatch reading
             iitem.StartTimestamp = Stopwatch.GetTimestamp();
-            // store start info
-            iitem.StartTime = start_time;
             // Each id is a new GUID, so Add never meets a duplicate key.
             _list.Add(id, iitem);
             
@@ -148,9 +146,8 @@ namespace ValriRen.Code {
             // no exception is thrown.
             if (_list.ContainsKey(id)) {
                 InstrumentedItemDetails iitem = _list[id];
-                TimeSpan elapsedSpan = end_time.Subtract(iitem.StartTime);
                 iitem.EndTime = end_time;
-                iitem.Span = elapsedSpan;
+                iitem.Span = end_time.Subtract(iitem.StartTime);
                 CallingMethodDetails cmd = GetMethodDetails();
                 iitem.CallingMethodOnEnd = cmd.MethodName;
                 iitem.LineNumberOnEnd = cmd.LineNumber;
@@ -178,11 +175,11 @@ namespace ValriRen.Code {
             // called them. Calling this from any other depth records the wrong method. Inlining
             // can also shift frames, and without debug symbols the file name comes back null and
             // the line number comes back 0.
-            StackFrame sf = new StackFrame((2), true);
+            StackFrame sf = new StackFrame(2, true);
             string mn = (sf.GetMethod()==null) ? string.Empty : sf.GetMethod().Name;
             string fn = sf.GetFileName();
             if (fn != null) {
-                fn = System.IO.Path.GetFileName(fn);
+                fn = Path.GetFileName(fn);
             }
             int ln = sf.GetFileLineNumber();
             CallingMethodDetails cmd = new CallingMethodDetails();
